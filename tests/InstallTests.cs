@@ -4,14 +4,17 @@ using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using CalriVik;
 using Microsoft.Win32;
 using Xunit;
 
 namespace Tests
 {
-    // The install job through the real window, against an update server on 127.0.0.1 that the test runs.
+    // The install job through the real window, against an update server on 127.0.0.1 that the test runs,
+    // and the uninstall that its registry entry starts.
     public class InstallTests : IDisposable
     {
         const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\NORTANORBoost";
@@ -125,6 +128,20 @@ namespace Tests
             Put("/releases/latest.zip", Zip("../outside.txt"));
             using (InstallerForm form = ClickInstall()) AssertFailed(form);
             Assert.False(File.Exists(Path.Combine(_data, "outside.txt")));
+        }
+
+        [Fact]
+        public void UninstallArgumentRemovesTheInstallFolderAndTheEntryWithoutAWindow()
+        {
+            Directory.CreateDirectory(Path.Combine(_installDir, "WebView2"));
+            File.WriteAllText(Path.Combine(_installDir, "Uninstall.exe"), "");
+            Registry.CurrentUser.CreateSubKey(UninstallKey).Close();
+            MethodInfo main = typeof(InstallerForm).Assembly.GetType("CalriVik.Program").GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic);
+            Thread run = new Thread(() => main.Invoke(null, new object[] { new[] { "/UNINSTALL" } })) { IsBackground = true };
+            run.Start();
+            Assert.True(run.Join(10000), "a window was opened");
+            Assert.False(Directory.Exists(_installDir));
+            Assert.Null(Registry.CurrentUser.OpenSubKey(UninstallKey));
         }
     }
 }
