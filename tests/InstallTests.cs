@@ -136,7 +136,7 @@ namespace Tests
             Directory.CreateDirectory(Path.Combine(_installDir, "WebView2"));
             File.WriteAllText(Path.Combine(_installDir, "Uninstall.exe"), "");
             Registry.CurrentUser.CreateSubKey(UninstallKey).Close();
-            MethodInfo main = typeof(InstallerForm).Assembly.GetType("CalriVik.Program").GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic);
+            MethodInfo main = typeof(Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic);
             Thread run = new Thread(() => main.Invoke(null, new object[] { new[] { "/UNINSTALL" } })) { IsBackground = true };
             run.Start();
             Assert.True(run.Join(10000), "a window was opened");
